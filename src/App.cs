@@ -1,0 +1,49 @@
+using GameLauncher.SdkLog;
+using GameLauncher.Version;
+
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Windows;
+
+namespace GameLauncher
+{
+    /// <summary>
+    /// App.xaml 的交互逻辑
+    /// </summary>
+    public partial class App : Application
+    {
+        internal static List<string> ConfigInfos = new List<string>();
+
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            string[] configs = GameLauncher.Properties.Resources.config.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            ConfigInfos.AddRange(configs);
+            Process[] processes = Process.GetProcessesByName(ConfigInfos[0]);
+            string cfgS = ConfigInfos[1] + ConfigInfos[0];
+            foreach (var p in processes)
+            {
+                var mainModule = p.MainModule.FileVersionInfo;
+                if (mainModule != null && mainModule.FileName.Contains(cfgS))
+                {
+                    VersionManager.Instance.SkipVersion = true;
+                    break;
+                }
+            }
+
+            VersionManager.Instance.GetVersionInfo(ConfigInfos[2]);//远程版本文件地址
+            base.OnStartup(e);
+
+            ClientLogHelper.SendLog(10, 15001, "0", "0", null);
+            string progName = Process.GetCurrentProcess().MainModule.ModuleName;
+            Process[] processes2 = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(progName));
+            if (processes2.Length > 1)//防止重复运行
+            {
+                MessageBox.Show("程序运行中...", "提示", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                Application.Current.Shutdown();
+            }
+        }
+    }
+}
