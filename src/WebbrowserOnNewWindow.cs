@@ -33,8 +33,8 @@ namespace GameLauncher
         {
             var url = new WebBrowserUrl2(urlObject, null);
             WebBrowserEvent arg = new WebBrowserEvent();
-            if (BeforeNewWindow != null)
-                BeforeNewWindow(url, arg);
+            if (NewNavigate != null)
+                NewNavigate(url, arg);
             cancel = arg.IsCancel;
         }
 
@@ -42,8 +42,8 @@ namespace GameLauncher
         {
             var url = new WebBrowserUrl2(uRL, null);
             WebBrowserEvent arg = new WebBrowserEvent();
-            if (NewNavigate != null)
-                NewNavigate(url, arg);
+            if (BeforeNewWindow != null)
+                BeforeNewWindow(url, arg);
             cancel = arg.IsCancel;
         }
     }

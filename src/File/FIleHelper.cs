@@ -34,12 +34,18 @@ namespace GameLauncher.File
             reader.Close();
         }
 
+        private XmlWriter xmlWrite;//DownLoadFile逐个节点调用WriterXML 写同一个文件 根节点开始时创建 结束时关闭
+
         public void WriterXML(string fileName, XmlReader reader)
         {
 
             System.Xml.XmlWriterSettings writeSettings = new System.Xml.XmlWriterSettings();
             writeSettings.Encoding = Encoding.UTF8;
-            XmlWriter xmlWrite = XmlWriter.Create(fileName, writeSettings);
+            if (reader.NodeType == System.Xml.XmlNodeType.Element && reader.Depth == 0)
+            {
+                xmlWrite = XmlWriter.Create(fileName, writeSettings);
+                xmlWrite.WriteStartElement(reader.Name);
+            }
 
             System.Xml.XmlNodeType nodeType = reader.NodeType;
             switch (nodeType)
@@ -105,7 +111,7 @@ namespace GameLauncher.File
                     while (reader.MoveToNextAttribute() && check);
                     break;
                 case System.Xml.XmlNodeType.Text:
-                    if (reader.Depth == 2)
+                    if (reader.Depth == 3)
                     {
                         xmlWrite.WriteString(reader.Value);
                     }
@@ -121,13 +127,14 @@ namespace GameLauncher.File
                     }
                     else if (reader.Depth == 0)
                     {
-                        break;
+                        xmlWrite.Close();
+                        xmlWrite = null;
+                        return;
                     }
                     xmlWrite.WriteFullEndElement();
                     break;
             }
-            xmlWrite.Flush();
-            xmlWrite.Close();
+            xmlWrite?.Flush();
         }
 
         public void DownLoadZip(Stream readStream, long length, Action<long, long> onProgress, string outputPath)
@@ -138,7 +145,7 @@ namespace GameLauncher.File
             MemoryStream stream = new MemoryStream();
             using (ZipInputStream inputStream = new ZipInputStream(readStream))
             {
-                while ((contentLen -= (int)CopyStream(inputStream, stream, buf)) > 0)
+                while ((contentLen -= (int)CopyStream(readStream, stream, buf)) > 0)
                 {
                     if (onProgress != null)
                     {
@@ -200,7 +207,6 @@ namespace GameLauncher.File
                 tt += len;
             }
             outputStream.Flush();
-            outputStream.Close();
             return tt;
         }
 
