@@ -25,7 +25,14 @@ namespace GameLauncher
             string cfgS = ConfigInfos[1] + ConfigInfos[0];
             foreach (var p in processes)
             {
-                var mainModule = p.MainModule.FileVersionInfo;
+                FileVersionInfo mainModule = null;
+                try
+                {
+                    mainModule = p.MainModule.FileVersionInfo;
+                }
+                catch (System.ComponentModel.Win32Exception)//以管理员权限或不同位数运行的进程读不到模块
+                {
+                }
                 if (mainModule != null && mainModule.FileName.Contains(cfgS))
                 {
                     VersionManager.Instance.SkipVersion = true;

@@ -120,6 +120,7 @@ namespace GameLauncher
             System.IO.Stream newStream = request.GetRequestStream();
             byte[] postdata = msdoc.ToArray();
             newStream.Write(postdata, 0, postdata.Length);
+            newStream.Close();
             msdoc.Flush();
             msdoc.Close();
             msdoc.Dispose();
@@ -137,6 +138,10 @@ namespace GameLauncher
                     while (contentLen > 0)
                     {
                         var len = reader.Read(buf, 0, buf.Length);
+                        if (len == 0)
+                        {
+                            throw new System.IO.EndOfStreamException();//连接在内容读完前关闭
+                        }
                         memoryStream.Write(buf, 0, len);
                         contentLen -= len;
                         if (onProgress != null)

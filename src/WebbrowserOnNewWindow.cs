@@ -62,6 +62,7 @@ namespace GameLauncher
         FrameworkElement _placementTarget;
 
         System.Windows.Threading.DispatcherOperation _repositionCallback;
+        Forms.AxHost.ConnectionPointCookie _cookie;//保持事件连接 不被回收
         internal Forms.WebBrowser WB
         {
             get { return _web; }
@@ -157,7 +158,7 @@ namespace GameLauncher
 
             //注册事件  
             NewWebBrowserEvent webevt = new NewWebBrowserEvent(this);
-            new Forms.AxHost.ConnectionPointCookie(activeX, webevt, typeof(INewDWWebBrowserEvent));
+            _cookie = new Forms.AxHost.ConnectionPointCookie(activeX, webevt, typeof(INewDWWebBrowserEvent));
         }
 
 

@@ -21,6 +21,7 @@ namespace GameLauncher
 
         private WinFromWebbowserNavigated _webbowserNavigated;
         private DispatcherOperation _repositionCallback;
+        private Forms.AxHost.ConnectionPointCookie _cookie;//保持事件连接 不被回收
 
         [DllImport("shell32.dll")]
         private static extern IntPtr ShellExecute(int hwnd,
@@ -93,7 +94,10 @@ namespace GameLauncher
             Microsoft.Win32.RegistryKey localKey2
                 = persKey.OpenSubKey("SOFTWARE\\Microsoft\\Internet Explorer\\Main\\FeatureControl\\FEATURE_BROWSER_EMULATION", true);
             if (localKey2 != null)
+            {
                 localKey2.SetValue(app, value, Microsoft.Win32.RegistryValueKind.DWord);
+                localKey2.Close();
+            }
         }
 
         private readonly string DEFAULTBROWSER = @"SOFTWARE\Microsoft\Windows\Shell\Associations\UrlAssociations\http\UserChoice";
@@ -180,7 +184,7 @@ namespace GameLauncher
 
             //注册事件  
             NewWebBrowserEvent webevt = new NewWebBrowserEvent(_webbowserNavigated = new WinFromWebbowserNavigated());
-            new Forms.AxHost.ConnectionPointCookie(activeX, webevt, typeof(INewDWWebBrowserEvent));
+            _cookie = new Forms.AxHost.ConnectionPointCookie(activeX, webevt, typeof(INewDWWebBrowserEvent));
         }
         private void WebBrowserOverlayWF(FrameworkElement placementTarget)
         {

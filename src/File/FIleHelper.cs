@@ -142,14 +142,19 @@ namespace GameLauncher.File
             long contentLen = length;
             byte[] buf = new byte[8196];
             long cl = 0;
+            long read;
             MemoryStream stream = new MemoryStream();
             using (ZipInputStream inputStream = new ZipInputStream(readStream))
             {
-                while ((contentLen -= (int)CopyStream(readStream, stream, buf)) > 0)
+                while ((contentLen -= (int)(read = CopyStream(readStream, stream, buf))) > 0)
                 {
+                    if (read == 0)
+                    {
+                        throw new EndOfStreamException();//连接在内容读完前关闭
+                    }
                     if (onProgress != null)
                     {
-                        onProgress(cl += buf.Length, length);
+                        onProgress(cl += read, length);
                     }
                 }
                 stream.Seek(0, SeekOrigin.Begin);

@@ -1,6 +1,8 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace GameLauncher.Tests
@@ -20,6 +22,11 @@ namespace GameLauncher.Tests
 
                 Assert.Contains("<user>player</user>", reply);
                 Assert.Equal(0, progress[progress.Count - 1]);
+
+                server.Missing = 100;
+                var shortReply = Task.Run(() => HttpHelper.Instance.PostRequest(server.Url + "post", "text/xml", "<user>player</user>", null));
+                var error = Assert.Throws<AggregateException>(() => shortReply.Wait(10000));
+                Assert.IsType<EndOfStreamException>(error.InnerException);
             }
         }
     }

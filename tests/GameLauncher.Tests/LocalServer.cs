@@ -8,13 +8,14 @@ using System.Threading;
 namespace GameLauncher.Tests
 {
     /// <summary>
-    /// 测试用的本机http服务 GET返回Files中该路径的内容 POST原样返回请求体 Requests记录每次请求的路径
+    /// 测试用的本机http服务 GET返回Files中该路径的内容 POST原样返回请求体 Requests记录每次请求的路径 Missing大于0时声明的长度多出Missing字节 发完即断开
     /// </summary>
     internal sealed class LocalServer : IDisposable
     {
         private readonly HttpListener _listener = new HttpListener();
         public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
         public readonly List<string> Requests = new List<string>();
+        public long Missing;
         public string Url { get; }
 
         public LocalServer()
@@ -58,8 +59,13 @@ namespace GameLauncher.Tests
                 {
                     context.Response.StatusCode = 404;
                 }
-                context.Response.ContentLength64 = body.Length;
+                context.Response.ContentLength64 = body.Length + Missing;
                 body.WriteTo(context.Response.OutputStream);
+                if (Missing > 0)
+                {
+                    context.Response.Abort();
+                    continue;
+                }
                 context.Response.Close();
             }
         }

@@ -5,6 +5,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace GameLauncher.Tests
@@ -106,6 +107,17 @@ namespace GameLauncher.Tests
 
             Assert.Equal("content of inside.txt", System.IO.File.ReadAllText(Path.Combine(output, "inside.txt")));
             Assert.False(System.IO.File.Exists(Path.Combine(parent, "outside.txt")));
+        }
+
+        [Fact]
+        public void DownLoadZipThrowsWhenTheStreamEndsBeforeItsLength()
+        {
+            byte[] zip = Zip("inside.txt");
+
+            var download = Task.Run(() => FileHelper.Instance.DownLoadZip(new MemoryStream(zip), zip.Length + 100, null, NewFolder()));
+
+            var error = Assert.Throws<AggregateException>(() => download.Wait(10000));
+            Assert.IsType<EndOfStreamException>(error.InnerException);
         }
     }
 }
