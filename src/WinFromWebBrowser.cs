@@ -51,35 +51,35 @@ namespace GameLauncher
             switch (ver)
             {
                 case IEVersion.STANDARD_IE7:
-                    value = (int)7000;
+                    value = 7000;
                     break;
 
                 case IEVersion.STANDARD_IE8:
-                    value = (int)8000;
+                    value = 8000;
                     break;
 
                 case IEVersion.FORCE_IE8:
-                    value = (int)8888;
+                    value = 8888;
                     break;
 
                 case IEVersion.STANDARD_IE9:
-                    value = (int)9000;
+                    value = 9000;
                     break;
 
                 case IEVersion.FORCE_IE9:
-                    value = (int)9999;
+                    value = 9999;
                     break;
 
                 case IEVersion.STANDARD_IE10:
-                    value = (int)10000;
+                    value = 10000;
                     break;
 
                 case IEVersion.FORCE_IE10:
-                    value = (int)10001;
+                    value = 10001;
                     break;
 
                 default:
-                    value = (int)8000;
+                    value = 8000;
                     break;
             }
 
@@ -272,7 +272,7 @@ namespace GameLauncher
             }
 
             public POINT(Point pt)
-                : this((int)Convert.ToInt32(pt.X), Convert.ToInt32(pt.Y))
+                : this(Convert.ToInt32(pt.X), Convert.ToInt32(pt.Y))
             {
             }
         }

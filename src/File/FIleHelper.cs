@@ -146,7 +146,7 @@ namespace GameLauncher.File
             MemoryStream stream = new MemoryStream();
             using (ZipInputStream inputStream = new ZipInputStream(readStream))
             {
-                while ((contentLen -= (int)(read = CopyStream(readStream, stream, buf))) > 0)
+                while ((contentLen -= (read = CopyStream(readStream, stream, buf))) > 0)
                 {
                     if (read == 0)
                     {
