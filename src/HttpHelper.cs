@@ -32,8 +32,7 @@ namespace GameLauncher
         /// <param name="onDownFinish">下载完成回调</param>
         public void DownLoadFile(string destinationUrl, string downPath, Action onDownFinish)
         {
-            string url = destinationUrl;
-            WebRequest request = WebRequest.Create(url);
+            WebRequest request = WebRequest.Create(destinationUrl);
             using (var response = (HttpWebResponse)request.GetResponse())
             {
                 FileHelper.Instance.ReaderXML(response.GetResponseStream(), (reader) =>

@@ -83,16 +83,13 @@ namespace GameLauncher
                     break;
             }
 
-            Microsoft.Win32.RegistryKey persKey_create
-                = Microsoft.Win32.Registry.CurrentUser;
             Microsoft.Win32.RegistryKey localKey
-                 = persKey_create.CreateSubKey("SOFTWARE\\Microsoft\\Internet Explorer\\Main\\FeatureControl\\FEATURE_BROWSER_EMULATION\\" + app);
+                 = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("SOFTWARE\\Microsoft\\Internet Explorer\\Main\\FeatureControl\\FEATURE_BROWSER_EMULATION\\" + app);
             if (localKey != null)
                 localKey.Close();
 
-            Microsoft.Win32.RegistryKey persKey = Microsoft.Win32.Registry.CurrentUser;
             Microsoft.Win32.RegistryKey localKey2
-                = persKey.OpenSubKey("SOFTWARE\\Microsoft\\Internet Explorer\\Main\\FeatureControl\\FEATURE_BROWSER_EMULATION", true);
+                = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Internet Explorer\\Main\\FeatureControl\\FEATURE_BROWSER_EMULATION", true);
             if (localKey2 != null)
             {
                 localKey2.SetValue(app, value, Microsoft.Win32.RegistryValueKind.DWord);
@@ -294,10 +291,7 @@ namespace GameLauncher
 
         public static IntPtr FindUnityPlayerWindow()
         {
-            IntPtr player = FindWindow("UnityWndClass", "王者之师");
-            if (player != IntPtr.Zero)
-                return player;
-            return IntPtr.Zero;
+            return FindWindow("UnityWndClass", "王者之师");
         }
 
         /// <summary>

@@ -22,8 +22,6 @@ namespace GameLauncher.File
         /// <param name="onXmlReader"></param>
         public void ReaderXML(Stream readStream, Action<System.Xml.XmlReader> onXmlReader)
         {
-            System.Xml.XmlDocument document = new System.Xml.XmlDocument();
-            document.CreateXmlDeclaration("1.0", "UTF-8", null);
             XmlReaderSettings settings = new XmlReaderSettings();
             settings.IgnoreComments = true;//忽略文档里面的注释
             XmlReader reader = XmlReader.Create(readStream, settings);
@@ -47,8 +45,7 @@ namespace GameLauncher.File
                 xmlWrite.WriteStartElement(reader.Name);
             }
 
-            System.Xml.XmlNodeType nodeType = reader.NodeType;
-            switch (nodeType)
+            switch (reader.NodeType)
             {
                 case System.Xml.XmlNodeType.Element:
                     bool check = true;
