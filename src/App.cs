@@ -22,7 +22,7 @@ namespace GameLauncher
             string[] configs = GameLauncher.Properties.Resources.config.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
             ConfigInfos.AddRange(configs);
             Process[] processes = Process.GetProcessesByName(ConfigInfos[0]);
-            string cfgS = ConfigInfos[1] + ConfigInfos[0];
+            string gamePath = ConfigInfos[1] + ConfigInfos[0];
             foreach (var p in processes)
             {
                 FileVersionInfo mainModule = null;
@@ -33,7 +33,7 @@ namespace GameLauncher
                 catch (System.ComponentModel.Win32Exception)//以管理员权限或不同位数运行的进程读不到模块
                 {
                 }
-                if (mainModule != null && mainModule.FileName.Contains(cfgS))
+                if (mainModule != null && mainModule.FileName.Contains(gamePath))
                 {
                     VersionManager.Instance.SkipVersion = true;
                     break;
@@ -45,8 +45,8 @@ namespace GameLauncher
 
             ClientLogHelper.SendLog(10, 15001, "0", "0", null);
             string progName = Process.GetCurrentProcess().MainModule.ModuleName;
-            Process[] processes2 = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(progName));
-            if (processes2.Length > 1)//防止重复运行
+            Process[] launcherProcesses = Process.GetProcessesByName(System.IO.Path.GetFileNameWithoutExtension(progName));
+            if (launcherProcesses.Length > 1)//防止重复运行
             {
                 MessageBox.Show("程序运行中...", "提示", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 Application.Current.Shutdown();

@@ -133,7 +133,7 @@ namespace GameLauncher
                     var memoryStream = new System.IO.MemoryStream();
                     var contentLen = response.ContentLength;//客户端请求响应内容总长度
                     var buf = new byte[8196];
-                    long cl = 0;
+                    long downloaded = 0;
                     while (contentLen > 0)
                     {
                         var len = reader.Read(buf, 0, buf.Length);
@@ -145,7 +145,7 @@ namespace GameLauncher
                         contentLen -= len;
                         if (onProgress != null)
                         {
-                            onProgress(cl += len, response.ContentLength);
+                            onProgress(downloaded += len, response.ContentLength);
                         }
                     }
                     memoryStream.Seek(0, System.IO.SeekOrigin.Begin);

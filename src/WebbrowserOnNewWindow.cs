@@ -29,21 +29,21 @@ namespace GameLauncher
         public event OnNewWindow BeforeNewWindow;
         public event OnNewNavigate NewNavigate;
 
-        public void OnNewNavigated(string urlObject, out bool cancel)
+        public void OnNewNavigated(string url, out bool cancel)
         {
-            var url = new WebBrowserUrl2(urlObject, null);
+            var urlObject = new WebBrowserUrl2(url, null);
             WebBrowserEvent arg = new WebBrowserEvent();
             if (NewNavigate != null)
-                NewNavigate(url, arg);
+                NewNavigate(urlObject, arg);
             cancel = arg.IsCancel;
         }
 
-        public void OnBeforeNewWindow(string uRL, out bool cancel)
+        public void OnBeforeNewWindow(string url, out bool cancel)
         {
-            var url = new WebBrowserUrl2(uRL, null);
+            var urlObject = new WebBrowserUrl2(url, null);
             WebBrowserEvent arg = new WebBrowserEvent();
             if (BeforeNewWindow != null)
-                BeforeNewWindow(url, arg);
+                BeforeNewWindow(urlObject, arg);
             cancel = arg.IsCancel;
         }
     }

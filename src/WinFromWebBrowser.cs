@@ -88,17 +88,17 @@ namespace GameLauncher
             if (localKey != null)
                 localKey.Close();
 
-            Microsoft.Win32.RegistryKey localKey2
+            Microsoft.Win32.RegistryKey emulationKey
                 = Microsoft.Win32.Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Internet Explorer\\Main\\FeatureControl\\FEATURE_BROWSER_EMULATION", true);
-            if (localKey2 != null)
+            if (emulationKey != null)
             {
-                localKey2.SetValue(app, value, Microsoft.Win32.RegistryValueKind.DWord);
-                localKey2.Close();
+                emulationKey.SetValue(app, value, Microsoft.Win32.RegistryValueKind.DWord);
+                emulationKey.Close();
             }
         }
 
         private readonly string DEFAULTBROWSER = @"SOFTWARE\Microsoft\Windows\Shell\Associations\UrlAssociations\http\UserChoice";
-        private readonly string DEFAULTBROWSER1 = @"SOFTWARE\Microsoft\Windows\Shell\Associations\UrlAssociations\https\UserChoice";
+        private readonly string DEFAULTBROWSER_HTTPS = @"SOFTWARE\Microsoft\Windows\Shell\Associations\UrlAssociations\https\UserChoice";
         private readonly string IE = "IE.HTTP";
         private readonly string QIHU_360 = "360";
 
@@ -123,15 +123,15 @@ namespace GameLauncher
 
         private void Wb_NewWindow3(ref object ppDisp, ref bool Cancel, uint dwFlags, string bstrUrlContext, string bstrUrl)
         {
-            var dfb = GetDefaultBrowerName();
-            if (dfb.Contains(IE))
+            var defaultBrowser = GetDefaultBrowerName();
+            if (defaultBrowser.Contains(IE))
             {
                 if (Process.GetProcessesByName("iexplore").Length == 0)
                 {
                     Process.Start(bstrUrl);
                 }
             }
-            else if (!dfb.Contains(QIHU_360))
+            else if (!defaultBrowser.Contains(QIHU_360))
             {
                 Process.Start(bstrUrl);
             }
@@ -157,7 +157,7 @@ namespace GameLauncher
             {
                 return rk.GetValue("ProgId") as string;
             }
-            rk = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(DEFAULTBROWSER1);
+            rk = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(DEFAULTBROWSER_HTTPS);
             if (rk != null)
             {
                 return rk.GetValue("ProgId") as string;
@@ -254,7 +254,7 @@ namespace GameLauncher
             }
         }
     }
-    #region public struct POINT
+    #region internal static class Win32
     internal static class Win32
     {
         public struct POINT

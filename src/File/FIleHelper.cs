@@ -138,7 +138,7 @@ namespace GameLauncher.File
         {
             long contentLen = length;
             byte[] buf = new byte[8196];
-            long cl = 0;
+            long downloaded = 0;
             long read;
             MemoryStream stream = new MemoryStream();
             using (ZipInputStream inputStream = new ZipInputStream(readStream))
@@ -151,7 +151,7 @@ namespace GameLauncher.File
                     }
                     if (onProgress != null)
                     {
-                        onProgress(cl += read, length);
+                        onProgress(downloaded += read, length);
                     }
                 }
                 stream.Seek(0, SeekOrigin.Begin);
@@ -176,7 +176,7 @@ namespace GameLauncher.File
                                 {
                                     if (onProgress != null)
                                     {
-                                        onProgress(cl += buf.Length, length);
+                                        onProgress(downloaded += buf.Length, length);
                                     }
                                 }
                                 fs.Close();
@@ -201,15 +201,15 @@ namespace GameLauncher.File
 
         private long CopyStream(Stream inputStream, Stream outputStream, byte[] buffer)
         {
-            long tt = 0;
+            long total = 0;
             int len = 0;
             while ((len = inputStream.Read(buffer, 0, buffer.Length)) > 0)
             {
                 outputStream.Write(buffer, 0, len);
-                tt += len;
+                total += len;
             }
             outputStream.Flush();
-            return tt;
+            return total;
         }
 
         private long Copy(Stream inputStream, Stream outputStream, byte[] buffer)
